@@ -49,8 +49,9 @@ namespace DevExpress.ExpressApp.Utils {
     }
     public static class ObjectSerializer {
         public static void ReadObjectPropertyValues(SettingsStorageOnString storage, object obj) {
-            foreach (PropertyInfo property in obj.GetType().GetProperties().Where(p => p.CanWrite && storage.LoadOption("", p.Name) != null)) {
-                property.SetValue(obj, TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString(storage.LoadOption("", property.Name)));
+            foreach (PropertyInfo property in obj.GetType().GetProperties().Where(p => p.CanWrite)) {
+                string value = storage.LoadOption("", property.Name);
+                if (value != null) property.SetValue(obj, TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString(value));
             }
         }
     }
