@@ -30,7 +30,7 @@ namespace DevExpress.ExpressApp.DataService {
         static XafDataService() {
             ValueManager.ValueManagerType = typeof(WcfInstanceContextValueManager<>).GetGenericTypeDefinition();
         }
-        public XafDataService() : this((XafApplication)CreateApplication()) { }
+        public XafDataService() : this(CreateApplication()) { }
         public static T CreateApplication() {
             T application = Activator.CreateInstance<T>();
             application.Setup();
@@ -48,8 +48,7 @@ namespace DevExpress.ExpressApp.DataService {
                     "Only XPO-based applications are supported. " + 
                     "Make sure the first ObjectSpace provider in XafApplication.ObjectSpaceProviders is XPObjectSpaceProvider");
             }
-            UnitOfWork session = (UnitOfWork)((XPObjectSpace)os).Session;
-            return session;
+            return (UnitOfWork)((XPObjectSpace)os).Session;
         }
         public static void InitializeService(DataServiceConfiguration config) {
             config.SetEntitySetAccessRule("*", EntitySetRights.All);
@@ -71,10 +70,9 @@ namespace DevExpress.ExpressApp.DataService {
         }
         public override object Authenticate(ProcessRequestArgs args) {
             if (Application.Security != null) {
-                XafApplication application = (XafApplication)Application;
                 string queryString = args?.OperationContext.AbsoluteRequestUri.Query;
                 WebHeaderCollection headers = args?.OperationContext.RequestHeaders;
-                return Authenticate(application, queryString, headers);
+                return Authenticate(Application, queryString, headers);
             } 
             return base.Authenticate(args);
         }
@@ -131,7 +129,7 @@ namespace DevExpress.ExpressApp.DataService {
         }
 
         private static string ReadSecuredLogonParameters(AuthenticationStandardLogonParameters logonParameters, string[] authorizationHeaderPart) {
-            System.Byte[] credentialBytes = Convert.FromBase64String(authorizationHeaderPart.Last());
+            byte[] credentialBytes = Convert.FromBase64String(authorizationHeaderPart.Last());
             string credentials = Encoding.ASCII.GetString(credentialBytes);
             string[] usernameAndPassword = credentials.Split(new char[] { ':' }, 2);
             logonParameters.UserName = usernameAndPassword.First();
@@ -186,8 +184,7 @@ namespace DevExpress.ExpressApp.DataService {
         public XafDataServiceContext(string containerName, string namespaceName, XafApplication xafApplication) : base(containerName, namespaceName, GetObjectLayer(xafApplication)) {
             this.xafApplication = xafApplication;
         }
-        private static IObjectLayer GetObjectLayer(XafApplication xafApplication) {            
-            XafApplication application = xafApplication;
+        private static IObjectLayer GetObjectLayer(XafApplication application) {
             XPObjectSpace objectSpace = application.CreateObjectSpace() as XPObjectSpace;
             if(objectSpace == null) {
                 throw new InvalidOperationException("application.CreateObjectSpace() should return XPObjectSpace. Only XPObjectSpace is supported");
@@ -250,7 +247,7 @@ namespace DevExpress.ExpressApp.DataService {
         }
 
         public override bool UseValueConverter(DevExpress.Xpo.Metadata.XPMemberInfo memberInfo) {
-            ValueConverterAttribute valueConverter = (ValueConverterAttribute)((DevExpress.Xpo.Metadata.XPTypeInfo)memberInfo).FindAttributeInfo(typeof(ValueConverterAttribute));
+            ValueConverterAttribute valueConverter = (ValueConverterAttribute)memberInfo.FindAttributeInfo(typeof(ValueConverterAttribute));
             if (valueConverter != null) {
                 DisableInDataServiceAttribute attribute = (DisableInDataServiceAttribute)Attribute.GetCustomAttribute(valueConverter.ConverterType, typeof(DisableInDataServiceAttribute));
                 if (attribute != null) {
