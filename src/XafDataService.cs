@@ -207,8 +207,8 @@ namespace DevExpress.ExpressApp.DataService {
                 return ContentTypeHelper.GetContentType(fileData.FileName);
             }
             XPBaseObject xpObject = entity as XPBaseObject;
-            Attribute imageEditorModeAttribute = xpObject.ClassInfo.FindMember(propertyName).FindAttributeInfo(typeof(ImageEditorAttribute));
-            if (imageEditorModeAttribute != null) {
+            Attribute imageEditorAttribute = xpObject.ClassInfo.FindMember(propertyName).FindAttributeInfo(typeof(ImageEditorAttribute));
+            if (imageEditorAttribute != null) {
                 var content = xpObject.GetMemberValue(propertyName) as byte[];
                 if(content != null && content.Length > 0) {
                     using(var stream = new MemoryStream(content, 0, content.Length)) {
